@@ -100,7 +100,7 @@ namespace ConsoleApp1
             IEnumerable<string> files = Directory.EnumerateFiles(folderPath);
             foreach (string file in files)
             {
-                Convert(folderPath, file, stagingTableFolder, mainTableFolder);
+                Convert(folderPath, folderPath + "\\" + Path.GetFileName(file), stagingTableFolder, mainTableFolder);
             }
         }
 
@@ -198,10 +198,9 @@ namespace ConsoleApp1
             //write the staging table script
             using (StreamWriter stagingTable = File.AppendText(folderPath + "\\" + "StagingTables" + "\\" + "StagingTables.txt"))
             {
-                // The column is removed only where the text "InsertDateTime:datetime," appears,
-                // which needs a comma after it. That happens only when another column sorts after
-                // it.
-                stagingTable.WriteLine((".create table " + filePath.Replace(folderPath, "").Replace("\\", "").Split(".".ToCharArray())[0].Trim() + "_Staging(" + dictionaryValue + ")").Replace("InsertDateTime:datetime,","") + " with(folder=\"" + stagingTableFolder + "\")");
+                // InsertDateTime is removed with the comma after it, or with the comma before it
+                // when it sorts last.
+                stagingTable.WriteLine((".create table " + filePath.Replace(folderPath, "").Replace("\\", "").Split(".".ToCharArray())[0].Trim() + "_Staging(" + dictionaryValue + ")").Replace("InsertDateTime:datetime,","").Replace(",InsertDateTime:datetime)",")") + " with(folder=\"" + stagingTableFolder + "\")");
                 stagingTable.Close();
             }
 
@@ -226,7 +225,7 @@ namespace ConsoleApp1
             }
 
             //write the delete staging tables script
-            using (StreamWriter deleteStagingTable = File.AppendText(folderPath + "\\" + "deleteStagingTables" + "\\" + "deleteStagingTables.txt"))
+            using (StreamWriter deleteStagingTable = File.AppendText(folderPath + "\\" + "DeleteStagingTables" + "\\" + "DeleteStagingTables.txt"))
             {
                 deleteStagingTable.WriteLine(filePath.Replace(folderPath, "").Replace("\\", "").Split(".".ToCharArray())[0].Trim() + "_Staging");
                 deleteStagingTable.Close();

@@ -54,6 +54,11 @@ namespace ConsoleApp1.Tests
             string dir = TwoFiles();
             Assert.Equal(new[] { "Id:int,InsertDateTime:datetime,Name:string" }, File.ReadAllLines(Path.Combine(dir, "Raw", "Orders.sql")));
             Assert.Equal(new[] { "Alpha:int,Beta:int,InsertDateTime:datetime" }, File.ReadAllLines(Path.Combine(dir, "Raw", "Items.v2.sql")));
+            // A folder typed with a trailing separator still gets its outputs inside Raw and SetOrReplace.
+            string trailing = NewFolder("Orders.sql", Orders);
+            Run(trailing + Path.DirectorySeparatorChar);
+            Assert.True(File.Exists(Path.Combine(trailing, "Raw", "Orders.sql")));
+            Assert.True(File.Exists(Path.Combine(trailing, "SetOrReplace", "Orders.sql")));
         }
 
         [Fact]

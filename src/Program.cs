@@ -78,22 +78,19 @@ namespace ConsoleApp1
             {
                 File.Delete(folderPath + "\\MainTables" + "\\MainTables.txt");
             }
-            StreamWriter w = File.CreateText(folderPath + "\\MainTables" + "\\MainTables.txt");
-            w.Close();
+            File.CreateText(folderPath + "\\MainTables" + "\\MainTables.txt").Close();
 
             if (File.Exists(folderPath + "\\StagingTables" + "\\StagingTables.txt"))
             {
                 File.Delete(folderPath + "\\StagingTables" + "\\StagingTables.txt");
             }
-            StreamWriter w1 = File.CreateText(folderPath + "\\StagingTables" + "\\StagingTables.txt");
-            w1.Close();
+            File.CreateText(folderPath + "\\StagingTables" + "\\StagingTables.txt").Close();
 
             if (File.Exists(folderPath + "\\DeleteStagingTables" + "\\DeleteStagingTables.txt"))
             {
                 File.Delete(folderPath + "\\DeleteStagingTables" + "\\DeleteStagingTables.txt");
             }
-            StreamWriter w2 = File.CreateText(folderPath + "\\DeleteStagingTables" + "\\DeleteStagingTables.txt");
-            w2.Close();
+            File.CreateText(folderPath + "\\DeleteStagingTables" + "\\DeleteStagingTables.txt").Close();
 
 
             //Loop thru files in a directory
